@@ -43,6 +43,13 @@ internal static class Install
         EntryApp.Port = port;
     }
 
+    internal static string TempFile(string text)
+    {
+        var path = Path.GetTempFileName();
+        File.WriteAllText(path, text);
+        return path;
+    }
+
     internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);

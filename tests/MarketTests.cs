@@ -7,20 +7,13 @@ using Xunit;
 
 public class MarketTests
 {
-    private static string Packet(string text)
-    {
-        var path = Path.GetTempFileName();
-        File.WriteAllText(path, text);
-        return path;
-    }
-
     [Fact]
     public void ValidatePacketAcceptsOnlyAHexNonceInAJsonObject()
     {
-        Assert.Equal(0, MarketApp.Main(new[] { "--validate-packet", Packet("{\"nonce\":\"0123456789abcdef0123456789abcdef\",\"owned\":[]}") }));
-        Assert.Equal(1, MarketApp.Main(new[] { "--validate-packet", Packet("{\"nonce\":\"0123456789ABCDEF0123456789ABCDEF\"}") }));
-        Assert.Equal(1, MarketApp.Main(new[] { "--validate-packet", Packet("[\"0123456789abcdef0123456789abcdef\"]") }));
-        Assert.Equal(1, MarketApp.Main(new[] { "--validate-packet", Packet("nonce=0123456789abcdef0123456789abcdef") }));
+        Assert.Equal(0, MarketApp.Main(new[] { "--validate-packet", Install.TempFile("{\"nonce\":\"0123456789abcdef0123456789abcdef\",\"owned\":[]}") }));
+        Assert.Equal(1, MarketApp.Main(new[] { "--validate-packet", Install.TempFile("{\"nonce\":\"0123456789ABCDEF0123456789ABCDEF\"}") }));
+        Assert.Equal(1, MarketApp.Main(new[] { "--validate-packet", Install.TempFile("[\"0123456789abcdef0123456789abcdef\"]") }));
+        Assert.Equal(1, MarketApp.Main(new[] { "--validate-packet", Install.TempFile("nonce=0123456789abcdef0123456789abcdef") }));
     }
 
     [Fact]
@@ -61,7 +54,7 @@ public class MarketTests
     public void PreviewCapturesTheChosenSectionAtTheGivenSize()
     {
         var output = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "market.png");
-        var packet = Packet("{\"nonce\":\"0123456789abcdef0123456789abcdef\",\"owned\":[{\"name\":\"불꽃 검\"}]}");
+        var packet = Install.TempFile("{\"nonce\":\"0123456789abcdef0123456789abcdef\",\"owned\":[{\"name\":\"불꽃 검\"}]}");
         using (var host = Install.Start("GameHost.exe", "--preview --preview-packet \"" + packet + "\" --capture-preview \"" + output
             + "\" --preview-size 1024x700 --preview-section owned --preview-detail"))
         {

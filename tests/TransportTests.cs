@@ -32,13 +32,6 @@ public class TransportTests
             + "],\"settings\":{\"scan\":" + scan + "}}";
     }
 
-    private static string TempFile(string text)
-    {
-        var path = Path.GetTempFileName();
-        File.WriteAllText(path, text);
-        return path;
-    }
-
     [Fact]
     public void SignupLoginAndLogoutRoundTrip()
     {
@@ -123,7 +116,7 @@ public class TransportTests
     [Fact]
     public async Task FetchTakesEveryPageAndRefusesAMixedVersion()
     {
-        using (var server = new ServerRun(TempFile(Bundle(5, 30))))
+        using (var server = new ServerRun(Install.TempFile(Bundle(5, 30))))
         {
             Assert.True(Guard.Fetch());
             Assert.True(server.Lines.Count(l => l.StartsWith("op=guard_rules")) > 1);
@@ -150,7 +143,7 @@ public class TransportTests
     public void ReportAppliesSettingsAndCatchesUpWithNewerRules()
     {
         Guard.LoadBundle(Bundle(1, 15, 1));
-        using (var server = new ServerRun(TempFile(Bundle(8, 45))))
+        using (var server = new ServerRun(Install.TempFile(Bundle(8, 45))))
         {
             Assert.True(Guard.Report("heartbeat", new List<GuardHit>(), new string('a', 32)));
             Assert.Contains("stage=heartbeat", server.WaitFor("guard report"));
