@@ -20,6 +20,7 @@ internal sealed class MarketForm : Form
     private readonly EventWaitHandle showSignal;
     private readonly Timer lifecycle;
     private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 16777216 };
+    private readonly MarketPacket packet;
     private IntPtr gameWindow;
     private bool hiddenWithGame;
 
@@ -27,6 +28,8 @@ internal sealed class MarketForm : Form
     {
         game = gameProcess;
         showSignal = signal;
+        // Read once here, so a bad preview packet fails the start through MarketApp.Main.
+        if (MarketApp.PreviewPacket != null) packet = MarketPacket.Read(MarketApp.PreviewPacket);
         Text = "카오시아 마켓";
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.Manual;
@@ -131,8 +134,8 @@ internal sealed class MarketForm : Form
 
     private void SendState()
     {
-        if (MarketApp.PreviewPacket == null) return;
-        Post(new { type = "market-packet", packet = MarketPacket.Read(MarketApp.PreviewPacket).Data });
+        if (packet == null) return;
+        Post(new { type = "market-packet", packet = packet.Data });
         Post(new { type = "market-view", section = MarketApp.PreviewSection, detail = MarketApp.PreviewDetail });
     }
 
