@@ -66,6 +66,14 @@ public class MarketTests
             Assert.Contains("{\"type\":\"market-view\",\"section\":\"owned\",\"detail\":true}", printed);
         }
         using (var picture = Image.FromFile(output)) Assert.Equal(new Size(1024, 700), picture.Size);
+        // Without a packet the chosen section is still shown.
+        using (var host = Install.Start("GameHost.exe", "--preview --capture-preview \"" + output + "\" --preview-section owned"))
+        {
+            host.StandardInput.Close();
+            var printed = host.StandardOutput.ReadToEnd();
+            Assert.True(host.WaitForExit(60000));
+            Assert.Contains("{\"type\":\"market-view\",\"section\":\"owned\",\"detail\":false}", printed);
+        }
     }
 
     [Fact]

@@ -134,8 +134,7 @@ internal sealed class MarketForm : Form
 
     private void SendState()
     {
-        if (packet == null) return;
-        Post(new { type = "market-packet", packet = packet.Data });
+        if (packet != null) Post(new { type = "market-packet", packet = packet.Data });
         Post(new { type = "market-view", section = MarketApp.PreviewSection, detail = MarketApp.PreviewDetail });
     }
 
