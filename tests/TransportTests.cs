@@ -8,7 +8,7 @@ using Xunit;
 
 public class TransportTests
 {
-    private static readonly string BuiltInBundle = Path.Combine(Install.Build, "..", "001_Talmelin", "talmelin-guard-rules.json");
+    private static readonly string BuiltInBundle = Path.Combine(Install.Build, "..", "Talmelin", "talmelin-guard-rules.json");
 
     public TransportTests()
     {
