@@ -40,7 +40,7 @@ public class GuardTests
     [Fact]
     public void ParseRuleRefusesIncompleteRules()
     {
-        Func<string, GuardRule> parse = json => GuardEngine.ParseRule(Guard.Wide.DeserializeObject(json));
+        Func<string, GuardRule> parse = json => GuardEngine.ParseRule(Guard.Json.DeserializeObject(json));
         Assert.Null(parse("[1]"));
         Assert.Null(parse("{\"name\":\"a\",\"scope\":\"process\",\"match\":[\"x\"]}"));
         Assert.Null(parse("{\"key\":\"k\",\"name\":\"\",\"scope\":\"process\",\"match\":[\"x\"]}"));
@@ -112,16 +112,16 @@ public class GuardTests
     [Fact]
     public void ApplySettingsClampsIntervals()
     {
-        Guard.ApplySettings(Guard.Wide.DeserializeObject("{\"on\":0,\"close\":0,\"scan\":0,\"report\":30}"));
+        Guard.ApplySettings(Guard.Json.DeserializeObject("{\"on\":0,\"close\":0,\"scan\":0,\"report\":30}"));
         Assert.False(Guard.Enabled);
         Assert.False(Guard.CloseGame);
         Assert.Equal(5, Guard.ScanSeconds);
         Assert.Equal(60, Guard.ReportSeconds);
-        Guard.ApplySettings(Guard.Wide.DeserializeObject("{\"scan\":300,\"report\":9999}"));
+        Guard.ApplySettings(Guard.Json.DeserializeObject("{\"scan\":300,\"report\":9999}"));
         Assert.Equal(120, Guard.ScanSeconds);
         Assert.Equal(600, Guard.ReportSeconds);
-        Guard.ApplySettings(Guard.Wide.DeserializeObject("{\"scan\":\"x\"}"));
+        Guard.ApplySettings(Guard.Json.DeserializeObject("{\"scan\":\"x\"}"));
         Assert.Equal(120, Guard.ScanSeconds);
-        Guard.ApplySettings(Guard.Wide.DeserializeObject("{\"scan\":15,\"report\":120}"));
+        Guard.ApplySettings(Guard.Json.DeserializeObject("{\"scan\":15,\"report\":120}"));
     }
 }

@@ -26,7 +26,7 @@ internal static class Guard
     private static GuardProtection protection = new GuardProtection();
     internal static int RulesVersion = 0;
 
-    internal static JavaScriptSerializer Wide
+    internal static JavaScriptSerializer Json
     {
         get { var j = new JavaScriptSerializer(); j.MaxJsonLength = 1048576; j.RecursionLimit = 16; return j; }
     }
@@ -55,7 +55,7 @@ internal static class Guard
     {
         // Missing "protected", "protected_modules", "rules" or "rules_version" keys throw here,
         // and the exception leaves the previous rules and protection in place.
-        var d = (IDictionary<string, object>)Wide.DeserializeObject(json);
+        var d = (IDictionary<string, object>)Json.DeserializeObject(json);
         var prot = new GuardProtection();
         foreach (var o in GuardEngine.Items(d["protected"]))
         {
