@@ -764,8 +764,7 @@ internal sealed class EntryForm : Form
 
     private async Task Authenticate(Dictionary<string, object> message, string action)
     {
-        object rawId = message.ContainsKey("requestId") ? message["requestId"] : null;
-        string id = Convert.ToString(rawId);
+        string id = Convert.ToString(message.ContainsKey("requestId") ? message["requestId"] : null);
         // A missing or malformed request id gets no reply at all, because the page could not match
         // the reply to a request.
         if (!Regex.IsMatch(id ?? "", @"\A[A-Za-z0-9_-]{1,64}\z")) return;
@@ -958,7 +957,7 @@ internal sealed class EntryForm : Form
             + ",scrollHeight:document.documentElement.scrollHeight,forms:document.forms.length,passwordValues"
             + ":Array.from(document.querySelectorAll('input[type=password]')).filter(x=>x.value).length})");
         Dictionary<string, object> fixture = EntryApp.Json.Deserialize<Dictionary<string, object>>(
-            File.ReadAllText(EntryApp.VerifyFixture, System.Text.Encoding.UTF8));
+            File.ReadAllText(EntryApp.VerifyFixture, Encoding.UTF8));
         var account = new { username = Convert.ToString(fixture["username"]), password = Convert.ToString(fixture["password"]) };
         // The account is passed as serialized JSON instead of being joined into the script text.
         await view.CoreWebView2.ExecuteScriptAsync(
@@ -991,7 +990,7 @@ internal sealed class EntryForm : Form
                 {
                     // The name is read up to the first NUL, compared without regard to case, and
                     // the buffer is cleared afterwards.
-                    string current = Encoding.ASCII.GetString(account).Split((char)0)[0];
+                    string current = Encoding.ASCII.GetString(account).Split('\0')[0];
                     accountReceived = string.Equals(current, username, StringComparison.OrdinalIgnoreCase);
                     Array.Clear(account, 0, account.Length);
                     if (accountReceived) break;
@@ -1000,7 +999,7 @@ internal sealed class EntryForm : Form
             }
         }
         verification["native_account_received"] = accountReceived;
-        File.WriteAllText(Path.GetFullPath(EntryApp.VerifyReport), EntryApp.Json.Serialize(verification), System.Text.Encoding.UTF8);
+        File.WriteAllText(Path.GetFullPath(EntryApp.VerifyReport), EntryApp.Json.Serialize(verification), Encoding.UTF8);
         // The logout cycle runs only after a confirmed login, and only when requested. Tick picks
         // it up.
         if (ok && accountReceived && EntryApp.VerifyLogout) verificationCyclePending = true;
@@ -1014,8 +1013,8 @@ internal sealed class EntryForm : Form
         verificationCycleRunning = true;
         ShowSession();
         await Task.Delay(600);
-        object panel = await view.CoreWebView2.ExecuteScriptAsync("!document.getElementById('session-panel').hidden && !document.getElementById('logout').disabled");
-        verification["session_panel_available"] = Convert.ToString(panel) == "true";
+        string panel = await view.CoreWebView2.ExecuteScriptAsync("!document.getElementById('session-panel').hidden && !document.getElementById('logout').disabled");
+        verification["session_panel_available"] = panel == "true";
         await view.CoreWebView2.ExecuteScriptAsync("document.getElementById('logout').click()");
     }
 
@@ -1053,8 +1052,7 @@ internal sealed class EntryForm : Form
 
     private async Task Logout(Dictionary<string, object> message)
     {
-        object rawId = message.ContainsKey("requestId") ? message["requestId"] : null;
-        string id = Convert.ToString(rawId);
+        string id = Convert.ToString(message.ContainsKey("requestId") ? message["requestId"] : null);
         // Invalid ids, duplicate requests and logouts with no session are ignored without a reply.
         if (!Regex.IsMatch(id ?? "", @"\A[A-Za-z0-9_-]{1,64}\z") || busy || username == null || EntryApp.Preview) return;
         busy = true;
@@ -1093,7 +1091,7 @@ internal sealed class EntryForm : Form
                 await Task.Delay(700);
                 verification["login_form_after_logout"] = await view.CoreWebView2.ExecuteScriptAsync(
                     "!document.getElementById('auth-panel').hidden && document.getElementById('session-panel').hidden && !document.getElementById('password').value") == "true";
-                File.WriteAllText(Path.GetFullPath(EntryApp.VerifyReport), EntryApp.Json.Serialize(verification), System.Text.Encoding.UTF8);
+                File.WriteAllText(Path.GetFullPath(EntryApp.VerifyReport), EntryApp.Json.Serialize(verification), Encoding.UTF8);
                 verificationCycleRunning = false;
                 EntryApp.Log("own logout cycle verification complete");
             }
